@@ -24,7 +24,14 @@ public class MunerisBehaviour : MonoBehaviour {
   public PlatformSettings iosSettings = new PlatformSettings();
 
   void Start() {
+#if UNITY_IPHONE
+    PlatformSettings settings = iosSettings;
+#else
+    PlatformSettings settings = androidSettings;
+#endif
     Muneris.InitializeInfo info = new Muneris.InitializeInfo {
+      bundleId = settings.bundleId,
+      appKey = settings.appKey,
       appVersion = this.appVersion,
       debug = this.debug,
       adsEnabled = this.IsAdsEnabled()
@@ -35,6 +42,7 @@ public class MunerisBehaviour : MonoBehaviour {
     } else {
       Muneris.Manager.Log("Ads are disabled");
     }
+    Muneris.Manager.Initialize(info);
 
     // Keeps this object alive across scene loads.
     DontDestroyOnLoad(this);
@@ -52,10 +60,15 @@ public class MunerisBehaviour : MonoBehaviour {
 
   // Update is called once per frame
   void Update () {
-
+    Muneris.Manager.Synchronize();
   }
 
   void OnApplicationPause(bool which) {
+    if (which) {
+      Muneris.Manager.EndSession();
+    } else {
+      Muneris.Manager.BeginSession();
+    }
   }
 
 }

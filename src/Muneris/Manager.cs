@@ -144,6 +144,19 @@ namespace Muneris {
             // envars. Later Update calls are therefore visible without rebuilding it.
             dataProvider = new JsonProvider();
 
+            //Create each listed plugin, looking in every loaded assembly
+            foreach(string name in GetPluginList()) {
+                Type type = null;
+                foreach(System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+                    type = type ?? assembly.GetType(name);
+                }
+                if(type == null) {
+                    LogError("No class found for plugin " + name + ", skipping.");
+                    continue;
+                }
+                plugins.Add((Plugin)Activator.CreateInstance(type));
+            }
+
             // Failed plugins are collected and removed after the loop, because removing from the
             // list while it is being enumerated would throw.
             List<Plugin> removers = new List<Plugin>();
@@ -213,6 +226,7 @@ namespace Muneris {
             Debug.Log("*** MUNERIS LOG: " + data);
         }
         public static void LogError(string data) {
+            Debug.LogError("*** MUNERIS ERROR: " + data);
         }
         /// <summary>
         /// Repeat calls are ignored, so the options passed first stay in force for the life of the
