@@ -9,6 +9,7 @@ Application.persistentDataPath = AppContext.BaseDirectory.TrimEnd('/');
 MunerisBehaviour behaviour = new MunerisBehaviour { appVersion = "1.0.0" };
 behaviour.androidSettings.bundleId = "com.example.game";
 behaviour.androidSettings.appKey = "example-key";
+Muneris.Manager.SetServerURL(args[0]);
 
 behaviour.SendMessage("Start");
 for (int frame = 0; frame < 180; frame++) {
@@ -16,6 +17,8 @@ for (int frame = 0; frame < 180; frame++) {
     Thread.Sleep(16);
 }
 behaviour.SendMessage("OnApplicationPause", true);
+//A paused app runs on a moment, long enough for its last request to go out
+Thread.Sleep(500);
 
 SimpleSprite sprite = new SimpleSprite { lowerLeftPixel = new Vector2(0, 0), pixelDimensions = new Vector2(32, 32), uvsInitialized = true };
 SimpleSpriteMirror mirror = new SimpleSpriteMirror();

@@ -261,7 +261,10 @@ namespace Muneris {
             if(parameters != null) {
                 dict["params"] = parameters;
             }
-            String data = JsonMapper.ToJson(dict);
+            //LitJson writes a stored JsonData header right only through a writer of the caller's own
+            JsonWriter writer = new JsonWriter();
+            JsonMapper.ToJson(dict, writer);
+            String data = writer.ToString();
             Log("POST data is: " + data);
             // ASCII encoding replaces every non-ASCII character in the JSON body with '?'.
             byte[] opt = Encoding.ASCII.GetBytes (data);
@@ -828,6 +831,11 @@ namespace Muneris {
         /// </summary>
         public static void SetSynchronizationRate(float rate) {
             syncRate = rate;
+        }
+
+        //Points requests at another server; the URL ends with a slash
+        public static void SetServerURL(string url) {
+            munerisURL = url;
         }
 
         /// <summary>
