@@ -642,6 +642,11 @@ namespace Muneris {
         /// Closes the banner ads. Closing the app with ads open is dangerous (may crash app).
         /// </summary>
         public static void CloseBannerAds() {
+            foreach(Plugin plugin in singleton.plugins) {
+                if(plugin is BannerAdsPlugin) {
+                    ((BannerAdsPlugin)plugin).CloseAds();
+                }
+            }
         }
 
         //More Apps plugin
@@ -794,9 +799,9 @@ namespace Muneris {
                 // then one slot is picked uniformly. For example, weights a=3 and b=1 give total 4
                 // and slots [a,a,a,b], so a is chosen 75% of the time. A weight below 1 gets no
                 // slots.
-                float val = ((JsonData)entry.Value).ToFloat() / total;
+                float val = ((JsonData)entry.Value).ToFloat();
 
-                int passes = (int)(val * total);
+                int passes = (int)val;
                 for(int i = 0; i < passes; i++) {
                     options.Add((string)entry.Key);
                 }
