@@ -778,17 +778,6 @@ namespace Muneris {
                 return null;
             }
 
-            // The total covers only entries that are not excluded, so excluded services take no
-            // share.
-            float total = 0.0f;
-            foreach(System.Collections.DictionaryEntry entry in (IDictionary)zoneData) {
-                //Skip if excluded in list
-                if(exclusions != null && exclusions.Contains(entry.Key.ToString())) {
-                    continue;
-                }
-                total += ((JsonData)entry.Value).ToFloat();
-            }
-
             List<String> options = new List<string>();
             foreach(System.Collections.DictionaryEntry entry in (IDictionary)zoneData) {
                 //Skip if excluded in list
