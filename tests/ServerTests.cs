@@ -14,6 +14,7 @@ using Xunit;
 //The game's calls that reach the server, against the server stand-in on a free port of this machine
 public class ServerTests : GameTest {
     private static readonly byte[] guide = { 80, 75, 5, 6, 0, 0, 255 };
+    private static string folder;
     private static readonly int port = StartServer();
 
     private static int StartServer() {
@@ -21,7 +22,7 @@ public class ServerTests : GameTest {
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        string folder = Directory.CreateTempSubdirectory().FullName;
+        folder = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(folder + "/data.json", """
             {"bundleId": "game", "appKey": "key", "version": "1.1.0",
              "envars": {"remote": 1, "muneris": {"plugins": {"muneris": {}, "recorder": {}}}},
@@ -96,6 +97,20 @@ public class ServerTests : GameTest {
         Frames(game, () => log.ToString().Contains("Got messages..."));
         MessageImpl.onMessageReceived -= add;
         Assert.Equal(new[] { "1 first", "2 second" }, received);
+    }
+
+    [Fact]
+    public void AReplyThatFailsInItsCallbackReachesRequestErrorSoMessagesStillAnswer() {
+        MunerisBehaviour game = StartGame();
+        string saved = File.ReadAllText(folder + "/data.json");
+        File.WriteAllText(folder + "/data.json", saved.Replace("\"text\": \"second\"", "\"body\": \"second\""));
+        try {
+            Manager.GetMessages(new MessageImpl());
+            Frames(game, () => log.ToString().Contains("Got messages..."));
+        } finally {
+            File.WriteAllText(folder + "/data.json", saved);
+        }
+        Assert.Contains("Got messages...", log.ToString());
     }
 
     [Fact]

@@ -307,8 +307,9 @@ namespace Muneris {
                     // called on error only when one is set.
                     if(req.request.error == null && req.cb != null) {
                         JsonData jsonResult = null;
-                        // If the body does not parse or lacks "header", the exception is logged
-                        // and no callback is called at all. The request is still dropped below.
+                        // If the body does not parse, lacks "header" or the callback throws, the
+                        // exception is logged and the callback gets RequestError. The request is
+                        // still dropped below.
                         try {
                             jsonResult = JsonMapper.ToObject(req.request.text.Trim());
                             //Store the returned header for future use
@@ -319,6 +320,7 @@ namespace Muneris {
                                                    );
                         } catch(Exception e) {
                             LogError(e.ToString());
+                            req.cb.RequestError(req.request);
                         }
                     } else if(req.cb != null) {
                         req.cb.RequestError(req.request);
