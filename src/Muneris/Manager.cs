@@ -88,9 +88,7 @@ namespace Muneris {
                     if(entry.Key.ToString() == "mediation") {
                         continue;
                     }
-                    string p1 =  entry.Key.ToString().Substring(1);
-                    string p2 =  entry.Key.ToString().Remove(1).ToUpper() + p1;
-                    string name = p2;
+                    string name = entry.Key.ToString().Remove(1).ToUpper() + entry.Key.ToString().Substring(1);
 
                     names.Add("MunerisPlugin." + name);
                 }
@@ -425,11 +423,9 @@ namespace Muneris {
         /// list, so "flurry" matches class Flurry.
         /// </summary>
         private Plugin GetPlugin(string name) {
-            string p1 = name.Substring(1);
-            string p2 = name.Remove(1).ToUpper() + p1;
+            string className = name.Remove(1).ToUpper() + name.Substring(1);
             foreach(Plugin plugin in singleton.plugins) {
-                string className = plugin.GetType().Name;
-                if(className == p2) {
+                if(plugin.GetType().Name == className) {
                     return plugin;
                 }
             }
