@@ -732,7 +732,7 @@ namespace Muneris {
                 string data = reader.ReadToEnd();
                 Debug.Log("LOADING DATA: " + data);
                 reader.Close();
-                JsonData dat = (JsonData)JsonMapper.ToObject(data);
+                JsonData dat = JsonMapper.ToObject(data);
                 // The envars are cleared only after the file has parsed. A later failure while
                 // copying could still leave them partly filled.
                 singleton.envars.Clear();
