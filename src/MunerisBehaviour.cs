@@ -63,8 +63,8 @@ public class MunerisBehaviour : MonoBehaviour {
     Muneris.Manager.Synchronize();
   }
 
-  void OnApplicationPause(bool which) {
-    if (which) {
+  void OnApplicationPause(bool paused) {
+    if (paused) {
       Muneris.Manager.EndSession();
     } else {
       Muneris.Manager.BeginSession();

@@ -158,21 +158,21 @@ namespace Muneris {
             // Failed plugins are collected and removed after the loop, because removing from the
             // list while it is being enumerated would throw.
             List<Plugin> removers = new List<Plugin>();
-            foreach(Plugin operationClass in this.plugins) {
-                string name = operationClass.GetType().Name;
+            foreach(Plugin plugin in this.plugins) {
+                string name = plugin.GetType().Name;
                 Log("Initializing plugin " + name);
                 try {
                     VariableProvider data = Manager.GetPluginConfig(name);
                     if(data == null) {
                         LogError("No configuration present for plugin " + name + ", removing from plugin list.");
-                        removers.Add(operationClass);
+                        removers.Add(plugin);
                         continue;
                     }
                     //Run the initialize function
-                    operationClass.Initialize(data);
+                    plugin.Initialize(data);
                 } catch(Exception e) {
                     LogError(e.ToString());
-                    removers.Add(operationClass);
+                    removers.Add(plugin);
                 }
             }
             foreach(Plugin op in removers) {
@@ -265,7 +265,7 @@ namespace Muneris {
             String data = writer.ToString();
             Log("POST data is: " + data);
             // ASCII encoding replaces every non-ASCII character in the JSON body with '?'.
-            byte[] opt = Encoding.ASCII.GetBytes (data);
+            byte[] postData = Encoding.ASCII.GetBytes (data);
             
             Hashtable headers = new Hashtable();
             // Basic auth is sent as base64 of "bundleId:appKey". For example, "a:b" becomes
@@ -274,7 +274,7 @@ namespace Muneris {
             headers["Content-Type"] = "application/json";
             String url = munerisURL + singleton.commandNamespace + "/commands/";
             Log("Making request to: " + url + ", method: " + method);
-            WWW www = new WWW(url, opt, headers);
+            WWW www = new WWW(url, postData, headers);
             singleton.newWWWRequests.Add (new PendingWWWRequest (method, www, cb));
         }
         public static void Request(String method, RequestCallback cb) {
@@ -294,7 +294,7 @@ namespace Muneris {
             }
             newWWWRequests.Clear();
             
-            List<PendingWWWRequest> temp = new List<PendingWWWRequest>();
+            List<PendingWWWRequest> finished = new List<PendingWWWRequest>();
             foreach(PendingWWWRequest req in pendingWWWRequests) {
                 
                 if(req.request.isDone) {
@@ -325,11 +325,11 @@ namespace Muneris {
                     }
                     // Finished requests are removed after the loop so that the enumeration stays
                     // valid. Unfinished ones are polled again on the next pass.
-                    temp.Add(req);
+                    finished.Add(req);
                 }
             }
             
-            foreach(PendingWWWRequest req in temp) {
+            foreach(PendingWWWRequest req in finished) {
                 pendingWWWRequests.Remove(req);
             }
         }
@@ -610,24 +610,24 @@ namespace Muneris {
             if(!(plugin is BannerAdsPlugin)) {
                 throw new Exception("Plugin does not implement BannerAds interface: " + service);
             }
-            BannerAdsPlugin tplugin = (BannerAdsPlugin)plugin;
+            BannerAdsPlugin adsPlugin = (BannerAdsPlugin)plugin;
 
             
             // Same retry rule as takeovers. An existing PendingBannerAdRequest advances to the
             // next plugin instead of being wrapped again.
             if(!(del is PendingBannerAdRequest)) {
                 del = new PendingBannerAdRequest(
-                    tplugin,
+                    adsPlugin,
                     options,
                     del,
                     zone,
                     mediationExclusions
                 ); 
             } else {
-                ((PendingBannerAdRequest)del).NextAttempt(tplugin);
+                ((PendingBannerAdRequest)del).NextAttempt(adsPlugin);
             }
 
-            tplugin.LoadAds(options, del);
+            adsPlugin.LoadAds(options, del);
         }
         public static void LoadBannerAds(string zone, BannerAdOptions options, BannerAdsDelegate del) {
             LoadBannerAds(zone, options, del, null);
@@ -813,8 +813,8 @@ namespace Muneris {
         #endregion
 
         //Configuration commands
-        public static void SetAdsEnabled(bool which) {
-            singleton.adsEnabled = which;
+        public static void SetAdsEnabled(bool enabled) {
+            singleton.adsEnabled = enabled;
         }
 
         /// <summary>
